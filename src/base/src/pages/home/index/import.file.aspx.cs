@@ -547,6 +547,8 @@ public partial class home_import_file : Page
 
                                         }
 
+                                        // A new DRG type gets its key before its estimates take it
+                                        CSCFacilityDRGType865.Instance().Save(CAppManager.AppSettings, drg[k], "", true);
 
                                         for (int i = 0; i < 4; i++)
                                         {
