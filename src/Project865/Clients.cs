@@ -32,6 +32,8 @@ namespace Project865.Service.Client
         private readonly string m_sTable = typeof(TEntity).Name.Substring(2);
         private readonly PropertyInfo m_oKey;
         private readonly string m_sSelect;
+        // The properties stored in the table but the key, read from the table at the first save
+        private List<string> m_oColumns;
 
         protected CSCBase865(string sKey, string sSelect)
         {
@@ -70,32 +72,40 @@ namespace Project865.Service.Client
         {
             using (DbConnection oConnection = Open(oSettings))
             {
-                List<string> oColumns = new List<string>();
-                DbCommand oCommand = oConnection.CreateCommand();
-                using (DbDataReader oReader = Command(oConnection, "SELECT * FROM " + m_sTable + " LIMIT 0").ExecuteReader())
+                if (m_oColumns == null)
                 {
-                    for (int i = 0; i < oReader.FieldCount; i++)
+                    List<string> oColumns = new List<string>();
+                    using (DbDataReader oReader = Command(oConnection, "SELECT * FROM " + m_sTable + " LIMIT 0").ExecuteReader())
                     {
-                        PropertyInfo oProperty = typeof(TEntity).GetProperty(oReader.GetName(i));
-                        if (oProperty != null && oProperty != m_oKey)
+                        for (int i = 0; i < oReader.FieldCount; i++)
                         {
-                            oColumns.Add(oProperty.Name);
-                            Parameter(oCommand, oProperty.Name, oProperty.GetValue(oEntity));
+                            PropertyInfo oProperty = typeof(TEntity).GetProperty(oReader.GetName(i));
+                            if (oProperty != null && oProperty != m_oKey)
+                            {
+                                oColumns.Add(oProperty.Name);
+                            }
                         }
                     }
+                    m_oColumns = oColumns;
+                }
+
+                DbCommand oCommand = oConnection.CreateCommand();
+                foreach (string sColumn in m_oColumns)
+                {
+                    Parameter(oCommand, sColumn, typeof(TEntity).GetProperty(sColumn).GetValue(oEntity));
                 }
 
                 long iKey = Convert.ToInt64(m_oKey.GetValue(oEntity) ?? 0);
                 if (iKey == 0)
                 {
-                    oCommand.CommandText = "INSERT INTO " + m_sTable + " (" + string.Join(", ", oColumns) + ") VALUES (@" + string.Join(", @", oColumns) + ")";
+                    oCommand.CommandText = "INSERT INTO " + m_sTable + " (" + string.Join(", ", m_oColumns) + ") VALUES (@" + string.Join(", @", m_oColumns) + ")";
                     oCommand.ExecuteNonQuery();
                     iKey = Convert.ToInt64(Command(oConnection, "SELECT last_insert_rowid()").ExecuteScalar());
                     m_oKey.SetValue(oEntity, Convert.ChangeType(iKey, Nullable.GetUnderlyingType(m_oKey.PropertyType) ?? m_oKey.PropertyType));
                 }
                 else
                 {
-                    oCommand.CommandText = "UPDATE " + m_sTable + " SET " + string.Join(", ", oColumns.ConvertAll(sColumn => sColumn + " = @" + sColumn)) + " WHERE " + m_oKey.Name + " = @Key";
+                    oCommand.CommandText = "UPDATE " + m_sTable + " SET " + string.Join(", ", m_oColumns.ConvertAll(sColumn => sColumn + " = @" + sColumn)) + " WHERE " + m_oKey.Name + " = @Key";
                     Parameter(oCommand, "Key", iKey);
                     oCommand.ExecuteNonQuery();
                 }
