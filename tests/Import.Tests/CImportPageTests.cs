@@ -118,6 +118,8 @@ public class CImportPageTests : IClassFixture<CImportSite>
                     "JOIN FacilityDRGType865 d ON d.FacilityID = f.FacilityID AND d.DRGTypeID = 2 JOIN FacilityDRGTypeEstimate865 e ON e.FacilityDRGTypeID = d.FacilityDRGTypeID AND e.Year = 2020 " +
                     "JOIN FacilityGeneralEstimate865 g ON g.FacilityID = f.FacilityID JOIN FacilityCostGroupEstimate865 o ON o.FacilityID = f.FacilityID AND o.CostGroupID = 2 AND o.Year = 2022 " +
                     "WHERE f.NameOld = 'Old Facility 2'"));
+            Assert.Equal("15|drg note 2-15;16|drg note 2-16;20|drg note 2-20", Query("SELECT d.DRGTypeID, d.Note FROM FacilityDRGType865 d JOIN Facility865 f ON f.FacilityID = d.FacilityID " +
+                "WHERE f.NameOld = 'Old Facility 2' AND d.DRGTypeID IN (15, 16, 20) ORDER BY d.DRGTypeID"));
         }
     }
 

@@ -347,7 +347,12 @@ public partial class home_import_file : Page
                                         }
                                         catch (Exception Exception)
                                         {
+                                            StatusLabel.ControlStyle.ForeColor = Color.Red;
                                             StatusLabel.Text = "Upload status: The file could not be uploaded. The following error occured: " + Exception.Message;
+
+                                            UploadButton.Enabled = true;
+                                            FileUploadControl.Enabled = true;
+                                            return;
                                         }
                                     }
                                     // End of uploading group
@@ -456,6 +461,7 @@ public partial class home_import_file : Page
                                         city.StateID = state.StateID;
 
                                         CECity865[] citiesElements = new CECity865[state.Cities.Length + 1];
+                                        state.Cities.CopyTo(citiesElements, 0);
                                         citiesElements[state.Cities.Length] = city;
                                         state.Cities = citiesElements;
 
@@ -671,7 +677,7 @@ public partial class home_import_file : Page
                                         }
                                         else if (k > 14)
                                         {
-                                            drg[k].Note = safeToString(activeValues[0, 130 + 6 * (k - 15)]);
+                                            drg[k].Note = safeToString(activeValues[0, 136 + 6 * (k - 15)]);
                                         }
                                         else if (k > 5)
                                         {
