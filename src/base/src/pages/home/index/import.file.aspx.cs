@@ -416,10 +416,10 @@ public partial class home_import_file : Page
                                 if (emptyCheck == true)
                                 {
 
-                                    string facStateName = safeToString(activeValues[0, 4]) ?? "";
-                                    string importFacName = safeToString(activeValues[0, 3]) ?? "";
-                                    string cityName = safeToString(activeValues[0, 7]) ?? "";
-                                    string facName = safeToString(activeValues[0, 6]) ?? "";
+                                    string facilityName = safeToString(activeValues[0, 4]) ?? "";
+                                    string facilityNameOld = safeToString(activeValues[0, 3]) ?? "";
+                                    string stateName = safeToString(activeValues[0, 7]) ?? "";
+                                    string cityName = safeToString(activeValues[0, 6]) ?? "";
 
                                     // Creates new state if it does not exist
                                     // Also creates a new city
@@ -427,7 +427,7 @@ public partial class home_import_file : Page
 
                                     foreach (CEState865 state1 in allState)
                                     {
-                                        if (state1.Name == cityName)
+                                        if (state1.Name == stateName)
                                         {
                                             state = state1;
                                         }
@@ -436,10 +436,10 @@ public partial class home_import_file : Page
                                     if (state == null)
                                     {
                                         state = new CEState865();
-                                        state.Name = cityName;
+                                        state.Name = stateName;
                                         state.Acronym = safeToString(activeValues[0, 8]);
 
-                                        state = CSCState865.Instance().Save(CAppManager.AppSettings, state, "New State - " + cityName);
+                                        state = CSCState865.Instance().Save(CAppManager.AppSettings, state, "New State - " + stateName);
 
                                         allState.Add(state);
                                     }
@@ -448,7 +448,7 @@ public partial class home_import_file : Page
 
                                     foreach (CECity865 city1 in allCity)
                                     {
-                                        if (city1.StateIDName == cityName && facName == city1.Name)
+                                        if (city1.StateIDName == stateName && cityName == city1.Name)
                                         {
                                             city = city1;
                                         }
@@ -457,7 +457,7 @@ public partial class home_import_file : Page
                                     if (city == null)
                                     {
                                         city = new CECity865();
-                                        city.Name = facName;
+                                        city.Name = cityName;
                                         city.StateID = state.StateID;
 
                                         CECity865[] citiesElements = new CECity865[state.Cities.Length + 1];
@@ -465,8 +465,8 @@ public partial class home_import_file : Page
                                         citiesElements[state.Cities.Length] = city;
                                         state.Cities = citiesElements;
 
-                                        state = CSCState865.Instance().Save(CAppManager.AppSettings, state, "Update State - " + cityName);
-                                        city = CSCCity865.Instance().Save(CAppManager.AppSettings, city, "New City - " + facName);
+                                        state = CSCState865.Instance().Save(CAppManager.AppSettings, state, "Update State - " + stateName);
+                                        city = CSCCity865.Instance().Save(CAppManager.AppSettings, city, "New City - " + cityName);
 
                                         allCity.Add(city);
                                     }
@@ -476,7 +476,7 @@ public partial class home_import_file : Page
                                     CEFacility865 fac = null;
                                     foreach (CEFacility865 fac1 in allFacility)
                                     {
-                                        if (facStateName == fac1.Name && importFacName == fac1.NameOld)
+                                        if (facilityName == fac1.Name && facilityNameOld == fac1.NameOld)
                                         {
                                             fac = fac1;
                                         }
@@ -496,10 +496,10 @@ public partial class home_import_file : Page
                                         fac.CustomerIDFinal = safeToString(activeValues[0, 2]);
 
                                         // Goes to column 4
-                                        fac.NameOld = importFacName;
+                                        fac.NameOld = facilityNameOld;
 
                                         // Goes to column 5
-                                        fac.Name = facStateName;
+                                        fac.Name = facilityName;
 
                                         // Goes to column 6
                                         fac.Address = safeToString(activeValues[0, 5]);
@@ -510,7 +510,7 @@ public partial class home_import_file : Page
 
                                         fac.State = state;
 
-                                        fac = CSCFacility865.Instance().Save(CAppManager.AppSettings, fac, "New Facility - " + facStateName);
+                                        fac = CSCFacility865.Instance().Save(CAppManager.AppSettings, fac, "New Facility - " + facilityName);
                                         allFacility.Add(fac);
                                     }
 
