@@ -381,10 +381,6 @@ public partial class home_import_file : Page
                             active = ws.Range.EntireRow["A3:FS3"];
                             object[,] headValues = (object[,])active.Value;
 
-                            active = ws.Range.EntireRow;
-                            active = active["A3:FS3"];
-                            headValues = (object[,])active.Value;
-
                             active = ws.Range.EntireRow["A4:FS4"];
                             bTest = false;
                             pos = 4;
@@ -416,10 +412,10 @@ public partial class home_import_file : Page
                                 if (emptyCheck == true)
                                 {
 
-                                    string facilityName = safeToString(activeValues[0, 4]) ?? "";
-                                    string facilityNameOld = safeToString(activeValues[0, 3]) ?? "";
-                                    string stateName = safeToString(activeValues[0, 7]) ?? "";
-                                    string cityName = safeToString(activeValues[0, 6]) ?? "";
+                                    string facilityName = safeToString(activeValues[0, 4]);
+                                    string facilityNameOld = safeToString(activeValues[0, 3]);
+                                    string stateName = safeToString(activeValues[0, 7]);
+                                    string cityName = safeToString(activeValues[0, 6]);
 
                                     // Creates new state if it does not exist
                                     // Also creates a new city
@@ -561,7 +557,7 @@ public partial class home_import_file : Page
                                             estimateMany[k * 4 + i] = new CEFacilityDRGTypeEstimate865();
                                             estimateMany[k * 4 + i].FacilityDRGTypeID = drg[k].FacilityDRGTypeID;
 
-                                            switch ((k + 1))
+                                            switch (k + 1)
                                             {
                                                 case 1:
                                                     estimateMany[k * 4 + i].AverageCost = Convert.ToDecimal(activeValues[0, 10 + i]);
@@ -783,8 +779,7 @@ public partial class home_import_file : Page
 
                                 if (bTest == true)
                                 {
-                                    active = ws.Range.EntireRow;
-                                    active = active["A" + pos + ":FS" + pos];
+                                    active = ws.Range.EntireRow["A" + pos + ":FS" + pos];
                                 }
                             } while (bTest == true);
                             // End of loop of all facilities
