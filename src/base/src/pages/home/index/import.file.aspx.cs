@@ -345,10 +345,10 @@ public partial class home_import_file : Page
                                         {
                                             CSCDRGTypeGroupEstimate865.Instance().Save(CAppManager.AppSettings, group, "");
                                         }
-                                        catch (Exception Exception)
+                                        catch (Exception ex)
                                         {
                                             StatusLabel.ControlStyle.ForeColor = Color.Red;
-                                            StatusLabel.Text = "Upload status: The file could not be uploaded. The following error occured: " + Exception.Message;
+                                            StatusLabel.Text = "Upload status: The file could not be uploaded. The following error occured: " + ex.Message;
 
                                             UploadButton.Enabled = true;
                                             FileUploadControl.Enabled = true;
@@ -401,15 +401,15 @@ public partial class home_import_file : Page
                                     }
                                 }
 
-                                Boolean emptyCheck = true;
+                                Boolean bNotEmpty = true;
 
                                 // Check if there are any values from this entire row... checks if its blank, if not then skip this insert of data like a "goto next"
                                 if (activeValues[0, 0] == null && activeValues[0, 1] == null && activeValues[0, 2] == null)
                                 {
-                                    emptyCheck = false;
+                                    bNotEmpty = false;
                                 }
 
-                                if (emptyCheck == true)
+                                if (bNotEmpty == true)
                                 {
 
                                     string facilityName = safeToString(activeValues[0, 4]);
@@ -517,12 +517,12 @@ public partial class home_import_file : Page
                                     
                                     drgGeneral.FacilityID = fac.FacilityID;
                                     drgGeneral.Year = CLibraryUtils.ForceInt(headValues[0, 159]);
-                                    decimal outInt;
-                                    Boolean successfulParse = decimal.TryParse(safeToString(activeValues[0, 173]), out outInt);
+                                    decimal dshAdjustment;
+                                    Boolean successfulParse = decimal.TryParse(safeToString(activeValues[0, 173]), out dshAdjustment);
 
                                     if (successfulParse)
                                     {
-                                        drgGeneral.DSHAdjustment = outInt;
+                                        drgGeneral.DSHAdjustment = dshAdjustment;
                                     }
                                     else
                                     {
